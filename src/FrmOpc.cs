@@ -171,6 +171,7 @@ namespace DorlaLio
                     txb_password.Enabled = false;
                     lbLogon.Enabled = false;
                     ts_regOPC.Enabled = false;
+                    rchecktime.Start();
                     DataTable proj_dt = new DataTable();
                     proj_dt = SelectProjBLL.GetSelProjList();
                     if (proj_dt.Rows.Count == 0)
@@ -270,6 +271,7 @@ namespace DorlaLio
             v_info = new Dictionary<string, VInfo>();
             uTaglist = new List<string>();
             TagInfolist = new List<VTagInfo>();
+            rtvarlist = new List<string>();
 
             if (RegeditHelper.IsAutoStart("OPCDA Server.exe"))
             {
@@ -997,6 +999,7 @@ namespace DorlaLio
                         UserBLL.SetUData("uname", username);
                         UserBLL.SetUData("password", password);
                         UserBLL.SetUData("userecret", pwdmi);
+                        rchecktime.Start();
                         if (utoken != "")
                         {
                             SelectBox(utoken);
@@ -1246,7 +1249,7 @@ namespace DorlaLio
                     string var_id = dt.Rows[i]["var_id"].ToString();
                     string var_name = dt.Rows[i]["var_name"].ToString();
                     string var_type = dt.Rows[i]["var_type"].ToString();
-                    ListViewItem Alvi = new ListViewItem(new string[] { (i + 1).ToString(), var_id, var_name, "", "--", var_type, "bad" })
+                    ListViewItem Alvi = new ListViewItem(new string[] { (i + 1).ToString(), var_id, var_name, "--", var_type, "bad" })
                     {
                         UseItemStyleForSubItems = false
                     };
@@ -1290,7 +1293,7 @@ namespace DorlaLio
                     string var_id = dt.Rows[i]["var_id"].ToString();
                     string var_name = dt.Rows[i]["var_name"].ToString();
                     string var_type = dt.Rows[i]["var_type"].ToString();
-                    ListViewItem Alvi = new ListViewItem(new string[] { (i + 1).ToString(), var_id, var_name, "", "--", var_type, "bad" })
+                    ListViewItem Alvi = new ListViewItem(new string[] { (i + 1).ToString(), var_id, var_name, "--", var_type, "bad" })
                     {
                         UseItemStyleForSubItems = false
                     };
@@ -2018,6 +2021,13 @@ namespace DorlaLio
 
         private void ts_regOPC_Click(object sender, System.EventArgs e)
         {
+            RegistryKey progkey = Registry.ClassesRoot.CreateSubKey(opcServer.ServerName + @"\CLSID");
+            progkey.SetValue("", "{" + CLSId + "}");
+            progkey.Close();
+            RegistryKey clskey = Registry.ClassesRoot.CreateSubKey(@"CLSID\{" + CLSId + @"}\LocalServer32");
+            clskey.SetValue("", SoftPath);
+            clskey.Close();
+            System.Windows.Forms.MessageBox.Show("注册OPC服务成功！", "消息", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void tsm_clearpwd_Click(object sender, System.EventArgs e)
@@ -2080,7 +2090,7 @@ namespace DorlaLio
 
         private void tsm_autostart_CheckedChanged(object sender, System.EventArgs e)
         {
-            string exeName = SoftPath.Substring(SoftPath.LastIndexOf(@"\") + 1);
+            string exeName = System.IO.Path.GetFileName(SoftPath);
             string exePath = SoftPath;
             if (tsm_autostart.Checked)
             {
