@@ -22,10 +22,10 @@ if [ ! -f "$DLL" ] || [ -n "$(find Program.cs Platform.csproj data.json -newer "
     touch "$DLL"
 fi
 
-# 2. A certificate for localhost, made once.
+# 2. A certificate for localhost, made once; a subject of its own, as Mono's store files certificates by subject.
 if [ ! -f .cert/c.pem ] || [ ! -f .cert/k.pem ]; then
     mkdir -p .cert
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost/O=platform stand-in $(date +%s%N)" \
         -addext "subjectAltName=DNS:localhost,IP:127.0.0.1,DNS:127.0.0.1" \
         -keyout .cert/k.pem -out .cert/c.pem >/dev/null 2>&1
     rm -f .cert/synced
