@@ -16,5 +16,4 @@ if [ -z "$DISPLAY" ]; then
     Xvfb :7 -nolisten tcp >/dev/null 2>&1 &
     export DISPLAY=:7
 fi
-cd "$OUT"
-MONO_IOMAP=all mono "OPCDA Server.exe"
+(cd "$OUT" && MONO_IOMAP=all mono "OPCDA Server.exe")

@@ -34,8 +34,8 @@ namespace DorlaLio
 
         private void FrmSelBox_Load(object sender, System.EventArgs e)
         {
-            lv_proj.Columns.Add("项目名称", 260);
-            lv_proj.Columns.Add("设备数", 80, HorizontalAlignment.Center);
+            lv_proj.Columns.Add("项目名称", 220);
+            lv_proj.Columns.Add("设备数", 70, HorizontalAlignment.Center);
             Dictionary<string, int> rqdict = new Dictionary<string, int>();
             rqdict.Add("ptype", 97);
             Hashtable header = new Hashtable();
