@@ -1,3 +1,4 @@
+using DorlaLio.Helper;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
@@ -13,26 +14,19 @@ namespace DorlaLio.Db
         /// </summary>
         public static int DevInfoInsert(DataTable dtData)
         {
-            using (SQLiteConnection connection = new SQLiteConnection(connectstring))
+            List<Dictionary<string, object>> rows = dtData.Rows.Cast<DataRow>().Select(dr => new Dictionary<string, object>
             {
-                connection.Open();
-                using (SQLiteTransaction transaction = connection.BeginTransaction())
-                using (SQLiteCommand command = new SQLiteCommand("insert into dev_info(proj_id,proj_name,vbox_id,name,vcount) values(@ProjId,@ProjName,@VboxId,@Name,@VCount)", connection, transaction))
-                {
-                    foreach (DataRow dr in dtData.Rows)
-                    {
-                        command.Parameters.Clear();
-                        command.Parameters.AddWithValue("@ProjId", dr["resource_id"]);
-                        command.Parameters.AddWithValue("@ProjName", dr["proj_name"]);
-                        command.Parameters.AddWithValue("@VboxId", dr["vbox_id"]);
-                        command.Parameters.AddWithValue("@Name", dr["name"]);
-                        command.Parameters.AddWithValue("@VCount", dr["vcount"]);
-                        command.ExecuteNonQuery();
-                    }
-                    transaction.Commit();
-                }
-            }
-            return dtData.Rows.Count;
+                ["proj_id"] = dr["resource_id"],
+                ["proj_name"] = dr["proj_name"],
+                ["vbox_id"] = dr["vbox_id"],
+                ["name"] = dr["name"],
+                ["vcount"] = dr["vcount"]
+            }).ToList();
+            SQLiteBatchHelper helper = new SQLiteBatchHelper(connectstring);
+            helper.BeginTransaction();
+            helper.BatchInsert("dev_info", rows);
+            helper.Commit();
+            return rows.Count;
         }
         /// <summary>
         /// 获得所列项目的设备

@@ -1,4 +1,7 @@
+using DorlaLio.Helper;
 using DorlaLio.Basic;
+using System.Collections.Generic;
+using System.Linq;
 using System.Data;
 using System.Data.SQLite;
 
@@ -12,26 +15,19 @@ namespace DorlaLio.Db
         /// </summary>
         public static int DevVarInsert(DataTable dtData)
         {
-            using (SQLiteConnection connection = new SQLiteConnection(connectstring))
+            List<Dictionary<string, object>> rows = dtData.Rows.Cast<DataRow>().Select(dr => new Dictionary<string, object>
             {
-                connection.Open();
-                using (SQLiteTransaction transaction = connection.BeginTransaction())
-                using (SQLiteCommand command = new SQLiteCommand("insert into variants(dev_id,var_id,var_name,var_type,iswrite) values(@DevId,@VarId,@VarName,@VarType,@IsWrite)", connection, transaction))
-                {
-                    foreach (DataRow dr in dtData.Rows)
-                    {
-                        command.Parameters.Clear();
-                        command.Parameters.AddWithValue("@DevId", dr["vbox_id"]);
-                        command.Parameters.AddWithValue("@VarId", dr["id"]);
-                        command.Parameters.AddWithValue("@VarName", dr["name"]);
-                        command.Parameters.AddWithValue("@VarType", dr["date_type"]);
-                        command.Parameters.AddWithValue("@IsWrite", dr["iswriteable"]);
-                        command.ExecuteNonQuery();
-                    }
-                    transaction.Commit();
-                }
-            }
-            return dtData.Rows.Count;
+                ["dev_id"] = dr["vbox_id"],
+                ["var_id"] = dr["id"],
+                ["var_name"] = dr["name"],
+                ["var_type"] = dr["date_type"],
+                ["iswrite"] = dr["iswriteable"]
+            }).ToList();
+            SQLiteBatchHelper helper = new SQLiteBatchHelper(connectstring);
+            helper.BeginTransaction();
+            helper.BatchInsert("variants", rows);
+            helper.Commit();
+            return rows.Count;
         }
         /// <summary>
         /// 获得设备下的变量

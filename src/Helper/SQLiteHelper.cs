@@ -8,17 +8,6 @@ namespace DorlaLio.Helper
     /// </summary>
     public class SQLiteHelper
     {
-        public static DataTable ExecuteDataTable(string connectionString, string sql)
-        {
-            DataTable dt = new DataTable();
-            using (SQLiteConnection connection = new SQLiteConnection(connectionString))
-            using (SQLiteDataAdapter adapter = new SQLiteDataAdapter(sql, connection))
-            {
-                adapter.Fill(dt);
-            }
-            return dt;
-        }
-
         /// <summary>
         /// 第一行，没有时返回null
         /// </summary>
@@ -29,20 +18,7 @@ namespace DorlaLio.Helper
         }
 
         /// <summary>
-        /// 返回受影响的行数
-        /// </summary>
-        public static int ExecuteNonQuery(string connectionString, string sql)
-        {
-            using (SQLiteConnection connection = new SQLiteConnection(connectionString))
-            using (SQLiteCommand command = new SQLiteCommand(sql, connection))
-            {
-                connection.Open();
-                return command.ExecuteNonQuery();
-            }
-        }
-
-        /// <summary>
-        /// 带参数执行，返回受影响的行数
+        /// 执行，返回受影响的行数
         /// </summary>
         public static int ExecuteNonQuery(string connectionString, string sql, params SQLiteParameter[] parameters)
         {
@@ -56,7 +32,7 @@ namespace DorlaLio.Helper
         }
 
         /// <summary>
-        /// 带参数查询
+        /// 查询
         /// </summary>
         public static DataTable ExecuteDataTable(string connectionString, string sql, params SQLiteParameter[] parameters)
         {
