@@ -15,28 +15,10 @@ namespace DorlaLio.Helper
         /// </summary>
         public static string ReadIniData(string section, string key, string noText, string iniFilePath)
         {
-            if (!File.Exists(iniFilePath))
-            {
-                return noText;
-            }
-            string current = null;
-            foreach (string raw in File.ReadAllLines(iniFilePath, Encoding.UTF8))
-            {
-                string line = raw.Trim();
-                if (line.StartsWith("[") && line.EndsWith("]"))
-                {
-                    current = line.Substring(1, line.Length - 2).Trim();
-                }
-                else if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && line.Contains("="))
-                {
-                    int eq = line.IndexOf('=');
-                    if (string.Equals(line.Substring(0, eq).Trim(), key, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return line.Substring(eq + 1).Trim();
-                    }
-                }
-            }
-            return noText;
+            List<string> lines = ReadLines(iniFilePath);
+            int sectionEnd;
+            int i = FindKey(lines, section, key, out sectionEnd);
+            return i < 0 ? noText : lines[i].Substring(lines[i].IndexOf('=') + 1).Trim();
         }
 
         /// <summary>
@@ -44,9 +26,37 @@ namespace DorlaLio.Helper
         /// </summary>
         public static void WriteIniData(string section, string key, string value, string iniFilePath)
         {
-            List<string> lines = File.Exists(iniFilePath) ? new List<string>(File.ReadAllLines(iniFilePath, Encoding.UTF8)) : new List<string>();
+            List<string> lines = ReadLines(iniFilePath);
+            int sectionEnd;
+            int i = FindKey(lines, section, key, out sectionEnd);
+            if (i >= 0)
+            {
+                lines[i] = key + "=" + value;
+            }
+            else
+            {
+                if (sectionEnd < 0)
+                {
+                    lines.Add("[" + section + "]");
+                    sectionEnd = lines.Count - 1;
+                }
+                lines.Insert(sectionEnd + 1, key + "=" + value);
+            }
+            File.WriteAllLines(iniFilePath, lines.ToArray(), new UTF8Encoding(false));
+        }
+
+        private static List<string> ReadLines(string iniFilePath)
+        {
+            return File.Exists(iniFilePath) ? new List<string>(File.ReadAllLines(iniFilePath, Encoding.UTF8)) : new List<string>();
+        }
+
+        /// <summary>
+        /// 键所在的行，没有时返回-1；sectionEnd为该节最后一个非空行，没有该节时为-1
+        /// </summary>
+        private static int FindKey(List<string> lines, string section, string key, out int sectionEnd)
+        {
             string current = null;
-            int sectionEnd = -1;
+            sectionEnd = -1;
             for (int i = 0; i < lines.Count; i++)
             {
                 string line = lines[i].Trim();
@@ -54,27 +64,17 @@ namespace DorlaLio.Helper
                 {
                     current = line.Substring(1, line.Length - 2).Trim();
                 }
-                else if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && line.Contains("="))
+                if (!string.Equals(current, section, StringComparison.OrdinalIgnoreCase) || line == "")
                 {
-                    if (string.Equals(line.Substring(0, line.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase))
-                    {
-                        lines[i] = key + "=" + value;
-                        File.WriteAllLines(iniFilePath, lines.ToArray(), new UTF8Encoding(false));
-                        return;
-                    }
+                    continue;
                 }
-                if (string.Equals(current, section, StringComparison.OrdinalIgnoreCase) && line != "")
+                sectionEnd = i;
+                if (line.Contains("=") && string.Equals(line.Substring(0, line.IndexOf('=')).Trim(), key, StringComparison.OrdinalIgnoreCase))
                 {
-                    sectionEnd = i;
+                    return i;
                 }
             }
-            if (sectionEnd < 0)
-            {
-                lines.Add("[" + section + "]");
-                sectionEnd = lines.Count - 1;
-            }
-            lines.Insert(sectionEnd + 1, key + "=" + value);
-            File.WriteAllLines(iniFilePath, lines.ToArray(), new UTF8Encoding(false));
+            return -1;
         }
 
         /// <summary>
