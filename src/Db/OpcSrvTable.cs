@@ -30,25 +30,27 @@ namespace DorlaLio.Db
             {
                 string sqliteDBPath = "data source=" + path;
 
-                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);
-                // A new connection is never open here, so this branch always runs. Running this
-                // method a second time fails because the CREATE TABLE has no IF NOT EXISTS.
-                if (cn.State != ConnectionState.Open)
+                using (SQLiteConnection cn = new SQLiteConnection(sqliteDBPath))
                 {
-                    cn.Open();
-                    SQLiteCommand comm = new SQLiteCommand();
-                    comm.Connection = cn;
-                    comm.CommandText = "CREATE TABLE [user] ([name] varchar(32),[content] varchar(64))";
-                    comm.ExecuteNonQuery();
-                    // The user table has no unique key, so INSERT OR IGNORE never ignores
-                    // anything. These four rows only stay single because they are inserted just
-                    // once, right after the table is created.
-                    InsertIfNotExists(cn, "user-token", "");
-                    InsertIfNotExists(cn, "uname", "");
-                    InsertIfNotExists(cn, "password", "");
-                    InsertIfNotExists(cn, "userecret", "");
+                    // A new connection is never open here, so this branch always runs. Running this
+                    // method a second time fails because the CREATE TABLE has no IF NOT EXISTS.
+                    if (cn.State != ConnectionState.Open)
+                    {
+                        cn.Open();
+                        SQLiteCommand comm = new SQLiteCommand();
+                        comm.Connection = cn;
+                        comm.CommandText = "CREATE TABLE [user] ([name] varchar(32),[content] varchar(64))";
+                        comm.ExecuteNonQuery();
+                        // The user table has no unique key, so INSERT OR IGNORE never ignores
+                        // anything. These four rows only stay single because they are inserted just
+                        // once, right after the table is created.
+                        InsertIfNotExists(cn, "user-token", "");
+                        InsertIfNotExists(cn, "uname", "");
+                        InsertIfNotExists(cn, "password", "");
+                        InsertIfNotExists(cn, "userecret", "");
+                    }
+                    cn.Close();
                 }
-                cn.Close();
             }
         }
         /// <summary>
@@ -73,18 +75,20 @@ namespace DorlaLio.Db
             {
                 string sqliteDBPath = "data source=" + path;
 
-                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);
-                if (cn.State != ConnectionState.Open)
+                using (SQLiteConnection cn = new SQLiteConnection(sqliteDBPath))
                 {
-                    cn.Open();
-                    SQLiteCommand comm = new SQLiteCommand();
-                    comm.Connection = cn;
-                    // proj_id is the primary key, so adding the same project id twice fails with a
-                    // constraint error.
-                    comm.CommandText = "CREATE TABLE [proj_list] ([proj_id] varchar(32) PRIMARY KEY,[proj_name] varchar(64),[dcount] int)";
-                    comm.ExecuteNonQuery();
+                    if (cn.State != ConnectionState.Open)
+                    {
+                        cn.Open();
+                        SQLiteCommand comm = new SQLiteCommand();
+                        comm.Connection = cn;
+                        // proj_id is the primary key, so adding the same project id twice fails with a
+                        // constraint error.
+                        comm.CommandText = "CREATE TABLE [proj_list] ([proj_id] varchar(32) PRIMARY KEY,[proj_name] varchar(64),[dcount] int)";
+                        comm.ExecuteNonQuery();
+                    }
+                    cn.Close();
                 }
-                cn.Close();
             }
         }
         /// <summary>
@@ -96,18 +100,20 @@ namespace DorlaLio.Db
             {
                 string sqliteDBPath = "data source=" + path;
 
-                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);
-                if (cn.State != ConnectionState.Open)
+                using (SQLiteConnection cn = new SQLiteConnection(sqliteDBPath))
                 {
-                    cn.Open();
-                    SQLiteCommand comm = new SQLiteCommand();
-                    comm.Connection = cn;
-                    // There is no key on this table, so the same project id can be stored more
-                    // than once.
-                    comm.CommandText = "CREATE TABLE [select_proj] ([proj_id] varchar(32))";
-                    comm.ExecuteNonQuery();
+                    if (cn.State != ConnectionState.Open)
+                    {
+                        cn.Open();
+                        SQLiteCommand comm = new SQLiteCommand();
+                        comm.Connection = cn;
+                        // There is no key on this table, so the same project id can be stored more
+                        // than once.
+                        comm.CommandText = "CREATE TABLE [select_proj] ([proj_id] varchar(32))";
+                        comm.ExecuteNonQuery();
+                    }
+                    cn.Close();
                 }
-                cn.Close();
             }
         }
         /// <summary>
@@ -119,18 +125,20 @@ namespace DorlaLio.Db
             {
                 string sqliteDBPath = "data source=" + path;
 
-                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);
-                if (cn.State != ConnectionState.Open)
+                using (SQLiteConnection cn = new SQLiteConnection(sqliteDBPath))
                 {
-                    cn.Open();
-                    SQLiteCommand comm = new SQLiteCommand();
-                    comm.Connection = cn;
-                    // proj_name is 32 characters wide here but 64 in proj_list. SQLite does not
-                    // enforce either length.
-                    comm.CommandText = "CREATE TABLE [dev_info] ([proj_id] varchar(32),[proj_name] varchar(32),[vbox_id] varchar(32),name varchar(32),vcount int) ";
-                    comm.ExecuteNonQuery();
+                    if (cn.State != ConnectionState.Open)
+                    {
+                        cn.Open();
+                        SQLiteCommand comm = new SQLiteCommand();
+                        comm.Connection = cn;
+                        // proj_name is 32 characters wide here but 64 in proj_list. SQLite does not
+                        // enforce either length.
+                        comm.CommandText = "CREATE TABLE [dev_info] ([proj_id] varchar(32),[proj_name] varchar(32),[vbox_id] varchar(32),name varchar(32),vcount int) ";
+                        comm.ExecuteNonQuery();
+                    }
+                    cn.Close();
                 }
-                cn.Close();
             }
         }
         /// <summary>
@@ -142,16 +150,18 @@ namespace DorlaLio.Db
             {
                 string sqliteDBPath = "data source=" + path;
 
-                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);
-                if (cn.State != ConnectionState.Open)
+                using (SQLiteConnection cn = new SQLiteConnection(sqliteDBPath))
                 {
-                    cn.Open();
-                    SQLiteCommand comm = new SQLiteCommand();
-                    comm.Connection = cn;
-                    comm.CommandText = "CREATE TABLE [variants] ([dev_id] varchar(32),[var_id] varchar(32),[var_name] varchar(32),[var_type] varchar(32),iswrite BOOLEAN)";
-                    comm.ExecuteNonQuery();
+                    if (cn.State != ConnectionState.Open)
+                    {
+                        cn.Open();
+                        SQLiteCommand comm = new SQLiteCommand();
+                        comm.Connection = cn;
+                        comm.CommandText = "CREATE TABLE [variants] ([dev_id] varchar(32),[var_id] varchar(32),[var_name] varchar(32),[var_type] varchar(32),iswrite BOOLEAN)";
+                        comm.ExecuteNonQuery();
+                    }
+                    cn.Close();
                 }
-                cn.Close();
             }
         }
         /// <summary>
@@ -163,17 +173,19 @@ namespace DorlaLio.Db
             {
                 string sqliteDBPath = "data source=" + path;
 
-                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);
-                if (cn.State != ConnectionState.Open)
+                using (SQLiteConnection cn = new SQLiteConnection(sqliteDBPath))
                 {
-                    cn.Open();
-                    SQLiteCommand comm = new SQLiteCommand();
-                    comm.Connection = cn;
-                    // isgroup is read back as a .NET bool by QueryVarsBLL, so it must hold 0 or 1.
-                    comm.CommandText = "CREATE TABLE [query_vars] ([proj_id] varchar(32),[dev_id] varchar(32),[var_id] varchar(32),[var_tag] varchar(64),[tag_groupname] varchar(64),[isgroup] BOOLEAN)";
-                    comm.ExecuteNonQuery();
+                    if (cn.State != ConnectionState.Open)
+                    {
+                        cn.Open();
+                        SQLiteCommand comm = new SQLiteCommand();
+                        comm.Connection = cn;
+                        // isgroup is read back as a .NET bool by QueryVarsBLL: 0 or 1, and NULL as 0.
+                        comm.CommandText = "CREATE TABLE [query_vars] ([proj_id] varchar(32),[dev_id] varchar(32),[var_id] varchar(32),[var_tag] varchar(64),[tag_groupname] varchar(64),[isgroup] BOOLEAN)";
+                        comm.ExecuteNonQuery();
+                    }
+                    cn.Close();
                 }
-                cn.Close();
             }
         }
     }
