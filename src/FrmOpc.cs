@@ -534,7 +534,7 @@ namespace DorlaLio
                         string id = dev_id + ":" + v_id;
                         string svr_var_name = dvar.Rows[i]["var_tag"].ToString();
                         string groupname = dvar.Rows[i]["tag_groupname"].ToString();
-                        bool isgroup = (bool)dvar.Rows[i]["isgroup"];
+                        bool isgroup = dvar.Rows[i]["isgroup"] as bool? == true;
                         VarVo vartab = new VarVo();
                         vartab = VariantsBLL.GetVarInfoById(dev_id, v_id);
                         string varname;

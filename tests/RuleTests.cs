@@ -24,6 +24,8 @@ namespace DorlaLio.Tests
             OpcSrvTable.CreateUserTable(path);
             OpcSrvTable.CreateVariantsTable(path);
             OpcSrvTable.CreateQueryVarsTable(path);
+            OpcSrvTable.CreateProjListTable(path);
+            OpcSrvTable.CreateSelectProjTable(path);
         }
 
         private static Dictionary<string, object> QueryVar(string proj, string dev, string var, string tag, string group, bool isgroup) =>
@@ -57,6 +59,32 @@ namespace DorlaLio.Tests
             Assert.Equal(2, QueryVarsBLL.DelQVarByDev("D1"));
             Assert.False(QueryVarsBLL.IsExists("D1"));
             Assert.True(QueryVarsBLL.IsExists("D2", "3"));
+        }
+
+        [Fact]
+        public void Query_vars_without_a_group_flag_a_failed_batch_and_braced_ids()
+        {
+            Tables();
+            System.Data.DataTable rows = new System.Data.DataTable();
+            foreach (string column in new[] { "dev_id", "var_id", "var_tag" }) rows.Columns.Add(column);
+            rows.Rows.Add("D5", "5", "T5");
+            QueryVarsBLL.QueryVarInsert(rows);
+            Assert.False(QueryVarsBLL.GetIsGroup("D5"));
+            Assert.Equal("0.T5", QueryVarsBLL.GetTagById("D5", "5"));
+
+            Dictionary<string, object> misspelt = QueryVar("P1", "D6", "7", "T7", "", false);
+            misspelt["var_tags"] = "T7";
+            Assert.ThrowsAny<Exception>(() => QueryVarsBLL.BatchAdd(new List<Dictionary<string, object>> { QueryVar("P1", "D6", "6", "T6", "", false), misspelt }));
+            Assert.False(QueryVarsBLL.IsExists("D6"));
+
+            QueryVarsBLL.BatchAdd(new List<Dictionary<string, object>> { QueryVar("{P7}", "{D7}", "{7}", "T7", "", false) });
+            Assert.Equal("0.T7", QueryVarsBLL.GetTagById("{D7}", "{7}"));
+            Assert.Single(QueryVarsBLL.GetQueryVarListDev("{D7}").Rows);
+            Assert.Equal(1, QueryVarsBLL.DelQVarByDev("{D7}"));
+            SelectProjBLL.Add("{P7}");
+            Assert.Equal(1, SelectProjBLL.DelSelProjById("{P7}"));
+            ProjBLL.ProjAdd("{P7}", "Plant7", 1);
+            Assert.Equal(1, ProjBLL.DelProjById("{P7}"));
         }
 
         [Fact]

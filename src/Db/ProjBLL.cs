@@ -141,7 +141,7 @@ namespace DorlaLio.Db
         /// <param name="projid"></param>
         public static int DelProjById(string projid)
         {
-            string sql = string.Format("delete from proj_list where proj_id='"+Esc(projid)+"' ");
+            string sql = "delete from proj_list where proj_id='"+Esc(projid)+"' ";
             return Helper.SQLiteHelper.ExecuteNonQuery(ProjBLL.connectstring, sql);
         }
     }

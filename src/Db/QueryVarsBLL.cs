@@ -33,7 +33,7 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetQueryVarListDev(string devid)
         {
-            string sql = string.Format("select * from [query_vars] where dev_id='" + Esc(devid) + "' ");
+            string sql = "select * from [query_vars] where dev_id='" + Esc(devid) + "' ";
             return Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
         }
         /// <summary>
@@ -78,9 +78,8 @@ namespace DorlaLio.Db
 
                 if (dt.Rows.Count> 0)
             {
-                // A NULL isgroup, such as on rows written by QueryVarInsert, makes this cast
-                // throw.
-                result = (bool)dt.Rows[0]["isgroup"];
+                // A NULL isgroup, such as on rows written by QueryVarInsert, reads as not grouped.
+                result = dt.Rows[0]["isgroup"] as bool? == true;
             }
             return result;
         }
@@ -92,19 +91,19 @@ namespace DorlaLio.Db
             string result = "";
             DataTable dt = new DataTable();
             DataRow drV = dt.NewRow();
-            string sql = string.Format("select * from [query_vars] where dev_id='" + Esc(devid) + "' and var_id='" + Esc(varid) +"'");
+            string sql = "select * from [query_vars] where dev_id='" + Esc(devid) + "' and var_id='" + Esc(varid) +"'";
 
             try
             {
-                // Any error here, including a NULL isgroup, returns an empty string instead of
-                // throwing.
+                // Any database error here returns an empty string instead of throwing. A NULL
+                // isgroup reads as not grouped.
                 drV = Helper.SQLiteHelper.ExecuteDataRow(QueryVarsBLL.connectstring, sql);
                 if (drV != null)
                 {
                     if (drV.Table.Rows.Count > 0)
                     {
                         string groupname = drV["tag_groupname"].ToString();
-                        bool isgroup = (bool)drV["isgroup"];
+                        bool isgroup = drV["isgroup"] as bool? == true;
                         // Grouped tags are written as group.tag. Ungrouped ones use the fixed
                         // prefix 0, so tag T1 becomes 0.T1.
                         if (isgroup)
@@ -153,7 +152,7 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetQueryVarTag(string devid)
         {           
-            string sql = string.Format("select var_tag from [query_vars] where dev_id='"+Esc(devid)+"' ");
+            string sql = "select var_tag from [query_vars] where dev_id='"+Esc(devid)+"' ";
             return Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
         }
         /// <summary>
@@ -264,7 +263,7 @@ namespace DorlaLio.Db
             {
                 // Leaves tag_groupname as it is. Only isgroup goes back to 0, so setting the flag
                 // again restores the old name.
-                string sql = string.Format("update  query_vars SET  isgroup=0  where dev_id='" + Esc(devid) + "' ");
+                string sql = "update  query_vars SET  isgroup=0  where dev_id='" + Esc(devid) + "' ";
                 SQLiteHelper.ExecuteNonQuery(QueryVarsBLL.connectstring, sql);
             }
         }
@@ -339,6 +338,7 @@ namespace DorlaLio.Db
             catch
             {
                 helper.Rollback();
+                throw;
             }
         }
         /// <summary>
@@ -347,7 +347,7 @@ namespace DorlaLio.Db
         /// <param name="devid"></param>
         public static int DelQVarByDev(string devid)
         {
-            string sql = string.Format("delete from query_vars where dev_id='" + Esc(devid) + "' ");
+            string sql = "delete from query_vars where dev_id='" + Esc(devid) + "' ";
             return Helper.SQLiteHelper.ExecuteNonQuery(QueryVarsBLL.connectstring, sql);
         }
         /// <summary>

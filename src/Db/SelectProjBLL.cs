@@ -49,7 +49,7 @@ namespace DorlaLio.Db
         public static int DelSelProjById(string projid)
         {
             // Removes every copy of the project id, including duplicates left by Add.
-            string sql = string.Format("delete from select_proj where proj_id='" + Esc(projid) + "' ");
+            string sql = "delete from select_proj where proj_id='" + Esc(projid) + "' ";
             return Helper.SQLiteHelper.ExecuteNonQuery(SelectProjBLL.connectstring, sql);
         }
     }
