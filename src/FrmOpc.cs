@@ -209,7 +209,7 @@ namespace DorlaLio
                     List<ProjVo> lstProjs = new List<ProjVo>();
                     result = result.Replace("\\u000d\\u000a", "");
                     string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
-                    RespObj resp = JsonConvert.DeserializeObject(res_info, typeof(RespObj)) as RespObj;
+                    RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
                     if (resp.success)
                     {
                         IsTokenExp = false;
@@ -245,10 +245,10 @@ namespace DorlaLio
             {
                 result = result.Replace("\\u000d\\u000a", "");
                 string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
-                RespObj resp = JsonConvert.DeserializeObject(res_info, typeof(RespObj)) as RespObj;
+                RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
                 if (resp.success)
                 {
-                    TokenVo data = JsonConvert.DeserializeObject(resp.data.ToString(), typeof(TokenVo)) as TokenVo;
+                    TokenVo data = JsonConvert.DeserializeObject<TokenVo>(resp.data.ToString());
                     string token = data.token;
                     int expire = data.expire;
                     utoken = token;
@@ -551,51 +551,51 @@ namespace DorlaLio
                         switch (vartab.date_type)
                         {
                             case "bool":
-                                o = bool.Parse("false");
+                                o = false;
                                 break;
 
                             case "int8":
-                                o = short.Parse("0");
+                                o = (short)0;
                                 break;
 
                             case "uint8":
-                                o = ushort.Parse("0");
+                                o = (ushort)0;
                                 break;
 
                             case "int16":
-                                o = short.Parse("0");
+                                o = (short)0;
                                 break;
 
                             case "uint16":
-                                o = ushort.Parse("0");
+                                o = (ushort)0;
                                 break;
 
                             case "int32":
-                                o = int.Parse("0");
+                                o = 0;
                                 break;
 
                             case "uint32":
-                                o = uint.Parse("0");
+                                o = 0u;
                                 break;
 
                             case "int64":
-                                o = long.Parse("0");
+                                o = 0L;
                                 break;
 
                             case "uint64":
-                                o = ulong.Parse("0");
+                                o = 0UL;
                                 break;
 
                             case "float32":
-                                o = float.Parse("0");
+                                o = 0f;
                                 break;
 
                             case "double":
-                                o = double.Parse("0");
+                                o = 0d;
                                 break;
 
                             default:
-                                o = int.Parse("0");
+                                o = 0;
                                 break;
                         }
                         opcServer.AddTag(varname, o, varname, itemstatus, vartab.iswriteable);
@@ -982,10 +982,10 @@ namespace DorlaLio
                 {
                     result = result.Replace("\\u000d\\u000a", "");
                     string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
-                    RespObj resp = JsonConvert.DeserializeObject(res_info, typeof(RespObj)) as RespObj;
+                    RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
                     if (resp.success)
                     {
-                        TokenVo data = JsonConvert.DeserializeObject(resp.data.ToString(), typeof(TokenVo)) as TokenVo;
+                        TokenVo data = JsonConvert.DeserializeObject<TokenVo>(resp.data.ToString());
                         utoken = data.token;
                         ts_regOPC.Enabled = false;
                         OperatINI.WriteIniData("Account", "Uname", username, ConfigFilePath);
@@ -1094,7 +1094,7 @@ namespace DorlaLio
                         vinfo.value = "--";
                         vinfo.reftime = "--";
                         vinfo.quality = status;
-                        SetListViewItem(vinfo.Lvi, vinfo.value.ToString(), 3);
+                        SetListViewItem(vinfo.Lvi, vinfo.value, 3);
                         SetListViewItemColor(vinfo.Lvi, Color.Black, 3);
                         SetListViewItem(vinfo.Lvi, vinfo.quality, 5);
                         SetListViewItemColor(vinfo.Lvi, Color.Black, 5);
@@ -1215,7 +1215,7 @@ namespace DorlaLio
                         List<DevVo> lstDevs = new List<DevVo>();
                         result = result.Replace("\\u000d\\u000a", "");
                         string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
-                        RespObj resp = JsonConvert.DeserializeObject(res_info, typeof(RespObj)) as RespObj;
+                        RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
                         if (resp.success)
                         {
                             ret = true;
@@ -1233,7 +1233,7 @@ namespace DorlaLio
 
         private void btnSearch_Click(object sender, System.EventArgs e)
         {
-            string keyword = txt_search.Text.ToString();
+            string keyword = txt_search.Text;
             string devid = this.currentdev;
             DataTable dt = new DataTable();
             if (!string.IsNullOrEmpty(keyword))
@@ -1367,7 +1367,7 @@ namespace DorlaLio
                     List<DevVo> lstDevs = new List<DevVo>();
                     result = result.Replace("\\u000d\\u000a", "");
                     string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
-                    RespObj resp = JsonConvert.DeserializeObject(res_info, typeof(RespObj)) as RespObj;
+                    RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
                     if (resp.success)
                     {
                         for (int i = 0; i < drplist.Length; i++)
@@ -1376,7 +1376,7 @@ namespace DorlaLio
                         }
                         if (resp.data != null)
                         {
-                            lstDevs = JsonConvert.DeserializeObject(resp.data.ToString(), typeof(List<DevVo>)) as List<DevVo>;
+                            lstDevs = JsonConvert.DeserializeObject<List<DevVo>>(resp.data.ToString());
                             if (lstDevs.Count > 0)
                             {
                                 DataTable resdt = ConverHelper.ToDataTable<DevVo>(lstDevs);
@@ -1432,13 +1432,13 @@ namespace DorlaLio
                     List<VarVo> lstvars = new List<VarVo>();
                     result = result.Replace("\\u000d\\u000a", "");
                     string res_info = result;
-                    RespObj resp = JsonConvert.DeserializeObject(res_info, typeof(RespObj)) as RespObj;
+                    RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
                     if (resp.success)
                     {
                         if (resp.data != null)
                         {
-                            RespListDataObj respvar = JsonConvert.DeserializeObject(resp.data.ToString(), typeof(RespListDataObj)) as RespListDataObj;
-                            lstvars = JsonConvert.DeserializeObject(respvar.list.ToString(), typeof(List<VarVo>)) as List<VarVo>;
+                            RespListDataObj respvar = JsonConvert.DeserializeObject<RespListDataObj>(resp.data.ToString());
+                            lstvars = JsonConvert.DeserializeObject<List<VarVo>>(respvar.list.ToString());
                             if (lstvars.Count > 0)
                             {
                                 DataTable resdt = ConverHelper.ToDataTable<VarVo>(lstvars);
@@ -1671,7 +1671,7 @@ namespace DorlaLio
                                     vinfo.reftime = item.Reftime;
                                     vinfo.quality = item.Quality;
                                 }
-                                SetListViewItem(vinfo.Lvi, vinfo.value.ToString(), 3);
+                                SetListViewItem(vinfo.Lvi, vinfo.value, 3);
                                 SetListViewItem(vinfo.Lvi, vinfo.quality, 5);
                                 if (item.Quality == "bad")
                                 {
@@ -1705,47 +1705,47 @@ namespace DorlaLio
                                     break;
 
                                 case "int8":
-                                    updateval = short.Parse("0");
+                                    updateval = (short)0;
                                     break;
 
                                 case "uint8":
-                                    updateval = ushort.Parse("0");
+                                    updateval = (ushort)0;
                                     break;
 
                                 case "int16":
-                                    updateval = short.Parse("0");
+                                    updateval = (short)0;
                                     break;
 
                                 case "uint16":
-                                    updateval = ushort.Parse("0");
+                                    updateval = (ushort)0;
                                     break;
 
                                 case "int32":
-                                    updateval = int.Parse("0");
+                                    updateval = 0;
                                     break;
 
                                 case "uint32":
-                                    updateval = uint.Parse("0");
+                                    updateval = 0u;
                                     break;
 
                                 case "int64":
-                                    updateval = long.Parse("0");
+                                    updateval = 0L;
                                     break;
 
                                 case "uint64":
-                                    updateval = ulong.Parse("0");
+                                    updateval = 0UL;
                                     break;
 
                                 case "float32":
-                                    updateval = float.Parse("0");
+                                    updateval = 0f;
                                     break;
 
                                 case "double":
-                                    updateval = double.Parse("0");
+                                    updateval = 0d;
                                     break;
 
                                 default:
-                                    updateval = int.Parse("0");
+                                    updateval = 0;
                                     break;
                             }
                         }
@@ -2013,7 +2013,7 @@ namespace DorlaLio
 
         private void txt_taggroup_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
         {
-            if ((!char.IsControl(e.KeyChar)) && (!char.IsDigit(e.KeyChar)) && (!char.IsLetter(e.KeyChar)) && (e.KeyChar != (char)46) && (e.KeyChar != (char)8))
+            if ((!char.IsControl(e.KeyChar)) && (!char.IsDigit(e.KeyChar)) && (!char.IsLetter(e.KeyChar)) && (e.KeyChar != '.') && (e.KeyChar != '\b'))
             {
                 e.Handled = true;
             }
