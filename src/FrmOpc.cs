@@ -139,13 +139,9 @@ namespace DorlaLio
 
             string uname = OperatINI.ReadIniData("Account", "Uname", "", ConfigFilePath);
             string utoken = UserBLL.GetUData("user-token");
-            if (string.IsNullOrEmpty(uname) || string.IsNullOrEmpty(utoken))
+            if (!string.IsNullOrEmpty(uname) && !string.IsNullOrEmpty(utoken))
             {
-            }
-            else
-            {
-                DataTable dt = new DataTable();
-                dt = SelectProjBLL.GetSelProjList();
+                DataTable dt = SelectProjBLL.GetSelProjList();
                 if (dt.Rows.Count > 0)
                 {
                     initree();
@@ -159,12 +155,9 @@ namespace DorlaLio
             string uname = UserBLL.GetUData("uname");
             if (uname != "")
             {
-                string account = UserBLL.GetUData("uname");
-                string pwd = UserBLL.GetUData("password");
-                txb_uname.Text = account;
-                txb_password.Text = pwd;
-                string utoken = UserBLL.GetUData("user-token");
-                this.utoken = utoken;
+                txb_uname.Text = uname;
+                txb_password.Text = UserBLL.GetUData("password");
+                utoken = UserBLL.GetUData("user-token");
                 if (!string.IsNullOrEmpty(utoken))
                 {
                     txb_uname.Enabled = false;
@@ -172,8 +165,7 @@ namespace DorlaLio
                     lbLogon.Enabled = false;
                     ts_regOPC.Enabled = false;
                     rchecktime.Start();
-                    DataTable proj_dt = new DataTable();
-                    proj_dt = SelectProjBLL.GetSelProjList();
+                    DataTable proj_dt = SelectProjBLL.GetSelProjList();
                     if (proj_dt.Rows.Count == 0)
                     {
                         CommstateText("请选择项目");
@@ -196,17 +188,15 @@ namespace DorlaLio
         {
             if (!string.IsNullOrEmpty(utoken))
             {
-                string accessToken = utoken;
                 Dictionary<string, int> rqdict = new Dictionary<string, int>();
                 rqdict.Add("ptype", 97);
                 string jsonrq = StringHelper.DictionaryToJson(rqdict);
                 Hashtable header = new Hashtable();
-                header.Add("Authorization", "Bearer " + accessToken);
+                header.Add("Authorization", "Bearer " + utoken);
                 string apiurl = ApiUrl + "/origin-api/organization/project/getVisibleProjectList";
                 string result = XHttpRequest.Post(apiurl, jsonrq, header);
                 if (!string.IsNullOrEmpty(result))
                 {
-                    List<ProjVo> lstProjs = new List<ProjVo>();
                     result = result.Replace("\\u000d\\u000a", "");
                     string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
                     RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
@@ -231,8 +221,7 @@ namespace DorlaLio
         {
             string username = txb_uname.Text;
             string key_secret = UserBLL.GetUData("userecret");
-            string serverip = ApiUrl;
-            string str_url = serverip + "/origin-api/oauth/token/login";
+            string str_url = ApiUrl + "/origin-api/oauth/token/login";
             Dictionary<string, string> dict = new Dictionary<string, string>();
             dict.Add("key_id", username);
             dict.Add("key_secret", key_secret);
@@ -249,15 +238,13 @@ namespace DorlaLio
                 if (resp.success)
                 {
                     TokenVo data = JsonConvert.DeserializeObject<TokenVo>(resp.data.ToString());
-                    string token = data.token;
-                    int expire = data.expire;
-                    utoken = token;
+                    utoken = data.token;
                     ts_regOPC.Enabled = false;
                     IsTokenExp = false;
                     CacheHelper.Add("opc-uname", username);
                     CacheHelper.Add("opc-usecret", key_secret);
-                    UserBLL.SetUData("user-token", token);
-                    CacheHelper.Add("opc-token", token, data.expire);
+                    UserBLL.SetUData("user-token", utoken);
+                    CacheHelper.Add("opc-token", utoken, data.expire);
                 }
                 else
                 {
@@ -305,9 +292,8 @@ namespace DorlaLio
 
             if (!string.IsNullOrEmpty(OperatINI.ReadIniData("Server", "Host", "", ConfigFilePath)))
             {
-                string host = OperatINI.ReadIniData("Server", "Host", "", ConfigFilePath);
-                Host = host;
-                ApiUrl = "https://" + host;
+                Host = OperatINI.ReadIniData("Server", "Host", "", ConfigFilePath);
+                ApiUrl = "https://" + Host;
             }
 
             if (!System.IO.File.Exists(dbpath))
@@ -319,9 +305,6 @@ namespace DorlaLio
                 OpcSrvTable.CreateDevInfoTable(dbpath);
                 OpcSrvTable.CreateVariantsTable(dbpath);
                 OpcSrvTable.CreateQueryVarsTable(dbpath);
-            }
-            else
-            {
             }
             string strcycle = OperatINI.ReadIniData("Server", "Cycle", "", ConfigFilePath);
             int rdcycle;
@@ -371,23 +354,19 @@ namespace DorlaLio
             tv_node.Scrollable = true;
             tv_node.ShowPlusMinus = true;
             tv_node.ShowRootLines = true;
-            DataTable dt = new DataTable();
-            DataTable proj_dt = new DataTable();
-            proj_dt = SelectProjBLL.GetSelProjList();
+            DataTable proj_dt = SelectProjBLL.GetSelProjList();
             List<string> projs = new List<string>();
             foreach (DataRow pdr in proj_dt.Rows)
             {
                 string projid = pdr["proj_id"].ToString();
                 projs.Add(projid);
             }
-            dt = DevInfoBLL.GetDevInfoListByList(projs);
+            DataTable dt = DevInfoBLL.GetDevInfoListByList(projs);
             List<string> proj_names = new List<string>();
             if (dt.Rows.Count > 0)
             {
                 DataRow dr = dt.Rows[0];
-                string strval;
-                strval = dr["proj_name"].ToString() + "." + dr["name"].ToString();
-                txt_taggroup.Text = strval;
+                txt_taggroup.Text = dr["proj_name"].ToString() + "." + dr["name"].ToString();
                 string dev_id = dt.Rows[0]["vbox_id"].ToString();
                 currentdev = dev_id;
 
@@ -432,16 +411,14 @@ namespace DorlaLio
             tv_node.Scrollable = true;
             tv_node.ShowPlusMinus = true;
             tv_node.ShowRootLines = true;
-            DataTable dt = new DataTable();
-            DataTable proj_dt = new DataTable();
-            proj_dt = SelectProjBLL.GetSelProjList();
+            DataTable proj_dt = SelectProjBLL.GetSelProjList();
             List<string> projs = new List<string>();
             foreach (DataRow pdr in proj_dt.Rows)
             {
                 string projid = pdr["proj_id"].ToString();
                 projs.Add(projid);
             }
-            dt = DevInfoBLL.GetDevInfoListByList(projs);
+            DataTable dt = DevInfoBLL.GetDevInfoListByList(projs);
             List<string> proj_names = new List<string>();
             if (dt.Rows.Count > 0)
             {
@@ -532,11 +509,9 @@ namespace DorlaLio
                     {
                         var v_id = dvar.Rows[i]["var_id"].ToString();
                         string id = dev_id + ":" + v_id;
-                        string svr_var_name = dvar.Rows[i]["var_tag"].ToString();
                         string groupname = dvar.Rows[i]["tag_groupname"].ToString();
                         bool isgroup = dvar.Rows[i]["isgroup"] as bool? == true;
-                        VarVo vartab = new VarVo();
-                        vartab = VariantsBLL.GetVarInfoById(dev_id, v_id);
+                        VarVo vartab = VariantsBLL.GetVarInfoById(dev_id, v_id);
                         string varname;
                         if (isgroup)
                         {
@@ -544,7 +519,7 @@ namespace DorlaLio
                         }
                         else
                         {
-                            varname = "0" + "." + vartab.name;
+                            varname = "0." + vartab.name;
                         }
                         TagQuality itemstatus = TagQuality.OPC_QUALITY_BAD;
                         object o;
@@ -809,7 +784,6 @@ namespace DorlaLio
                 {
                     varlist.Add(tn.Text);
                 }
-                string s1 = varlist[0];
             }
         }
 
@@ -841,15 +815,13 @@ namespace DorlaLio
         private List<string> uTagVarList()
         {
             List<string> listVarIds = new List<string>();
-            string strjson = "";
             if (QueryVarsBLL.GetQueryVarCount() == 0)
             {
                 return listVarIds;
             }
             else if (QueryVarsBLL.GetQueryVarCount() > 0 && QueryVarsBLL.GetQueryVarCount() < BatchSize)
             {
-                strjson = uTagVarIds();
-                listVarIds.Add(strjson);
+                listVarIds.Add(uTagVarIds());
             }
             else
             {
@@ -903,13 +875,9 @@ namespace DorlaLio
 
         private void rdtimer_Tick(object sender, System.EventArgs e)
         {
-            string tokenbase = utoken;
-            if (!string.IsNullOrEmpty(tokenbase))
+            if (!string.IsNullOrEmpty(utoken))
             {
-                string subPath = "wss://" + Host + "/ws/v1/websocket?token=" + tokenbase;
-                List<string> lstvars = new List<string>();
-                lstvars = rtvarlist;
-                if (lstvars.Count > 0)
+                if (rtvarlist.Count > 0)
                 {
                     rdsubtimer.Start();
                     CommstateText(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 正在查询变量值...");
@@ -919,17 +887,13 @@ namespace DorlaLio
                     CommstateText(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " 请选择变量并提交");
                 }
             }
-            else
-            {
-            }
         }
 
         private void rdsubtimer_Tick(object sender, System.EventArgs e)
         {
-            string tokenbase = utoken;
-            if (!string.IsNullOrEmpty(tokenbase))
+            if (!string.IsNullOrEmpty(utoken))
             {
-                string subPath = "wss://" + Host + "/ws/v1/websocket?token=" + tokenbase;
+                string subPath = "wss://" + Host + "/ws/v1/websocket?token=" + utoken;
                 if (rtvarlist.Count > 0)
                 {
                     if (SendIndex < rtvarlist.Count)
@@ -943,19 +907,13 @@ namespace DorlaLio
                         SendIndex = 0;
                     }
                 }
-                else
-                {
-                }
-            }
-            else
-            {
             }
         }
 
-        public void TDelay(int second)
+        public void TDelay(int milliseconds)
         {
-            int his_time = System.Environment.TickCount;
-            while (Math.Abs(System.Environment.TickCount - his_time) < second)
+            int startTime = System.Environment.TickCount;
+            while (Math.Abs(System.Environment.TickCount - startTime) < milliseconds)
             {
                 Application.DoEvents();
             }
@@ -968,7 +926,6 @@ namespace DorlaLio
                 string username = txb_uname.Text;
                 string password = txb_password.Text;
                 string pwdmi = Encryption.AESEncryptECB(password);
-                string serverip = OperatINI.ReadIniData("Server", "Host", "", ConfigFilePath);
                 string str_url = ApiUrl + "/origin-api/oauth/token/login";
                 Dictionary<string, string> dict = new Dictionary<string, string>();
                 dict.Add("key_id", username);
@@ -1009,9 +966,6 @@ namespace DorlaLio
                     {
                         System.Windows.Forms.MessageBox.Show(resp.msg.ToString(), "提示");
                     }
-                }
-                else
-                {
                 }
             }
             else
@@ -1090,10 +1044,9 @@ namespace DorlaLio
                     VInfo vinfo = item.Value;
                     if (vinfo != null)
                     {
-                        string status = "bad";
                         vinfo.value = "--";
                         vinfo.reftime = "--";
-                        vinfo.quality = status;
+                        vinfo.quality = "bad";
                         SetListViewItem(vinfo.Lvi, vinfo.value, 3);
                         SetListViewItemColor(vinfo.Lvi, Color.Black, 3);
                         SetListViewItem(vinfo.Lvi, vinfo.quality, 5);
@@ -1117,9 +1070,7 @@ namespace DorlaLio
                 for (int i = 0; i < checkedVars.Count; i++)
                 {
                     string vid = checkedVars[i];
-                    VarVo var = new VarVo();
-                    var = VariantsBLL.GetVarInfoById(currentdev, vid);
-                    string tagname = var.name;
+                    string tagname = VariantsBLL.GetVarInfoById(currentdev, vid).name;
                     Dictionary<string, object> dict = new Dictionary<string, object>();
                     dict["proj_id"] = projid;
                     dict["dev_id"] = currentdev;
@@ -1144,23 +1095,22 @@ namespace DorlaLio
         public void VarWriteCallback(uint hItem, ref object Value, ref uint ResultCode)
         {
             ResultCode = 0;
-            TagCollection tagname = opcServer.TagList;
-            TagInfo tif = tagname.FindTagByHandle(hItem);
+            TagInfo tif = opcServer.TagList.FindTagByHandle(hItem);
             if (tif != null)
             {
                 string varname = tif.TagName;
-                string projname = StringHelper.GetBeforeName(varname);
+                string groupname = StringHelper.GetBeforeName(varname);
                 string tname = StringHelper.GetLastName(varname);
-                string groupname = StringHelper.GetFirstName(varname);
+                string firstname = StringHelper.GetFirstName(varname);
 
                 QueryVarVo varvo;
-                if (groupname == "0")
+                if (firstname == "0")
                 {
                     varvo = QueryVarsBLL.GetQueryVarByTag(tname);
                 }
                 else
                 {
-                    varvo = QueryVarsBLL.GetQueryVarByTag(tname, projname);
+                    varvo = QueryVarsBLL.GetQueryVarByTag(tname, groupname);
                 }
 
                 if (varvo != null)
@@ -1182,8 +1132,7 @@ namespace DorlaLio
                         }
                         SetVarPara(projid, devid, vid, val);
                         ResultCode = 1;
-                        TagQuality itemstatus = TagQuality.OPC_QUALITY_GOOD;
-                        opcServer.UpdateTag(varname, Value, itemstatus);
+                        opcServer.UpdateTag(varname, Value, TagQuality.OPC_QUALITY_GOOD);
                     }
                 }
             }
@@ -1194,7 +1143,6 @@ namespace DorlaLio
             bool ret = false;
             if (!string.IsNullOrEmpty(utoken) && !string.IsNullOrEmpty(projid) && !string.IsNullOrEmpty(devid) && !string.IsNullOrEmpty(vid) && !string.IsNullOrEmpty(value))
             {
-                string accessToken = utoken;
                 Dictionary<string, string> pardict = new Dictionary<string, string>();
                 pardict.Add("tag_id", vid);
                 pardict.Add("tag_v", value);
@@ -1205,14 +1153,13 @@ namespace DorlaLio
                 rqdict.Add("params", "[" + paramjson + "]");
                 string jsonrq = StringHelper.DictionaryToJson(rqdict);
                 Hashtable header = new Hashtable();
-                header.Add("Authorization", "Bearer " + accessToken);
+                header.Add("Authorization", "Bearer " + utoken);
                 string apiurl = ApiUrl + "/origin-api/business/gateway/variant/writeVariantValue";
                 try
                 {
                     string result = XHttpRequest.Post(apiurl, jsonrq, header);
                     if (!string.IsNullOrEmpty(result))
                     {
-                        List<DevVo> lstDevs = new List<DevVo>();
                         result = result.Replace("\\u000d\\u000a", "");
                         string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
                         RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
@@ -1235,7 +1182,7 @@ namespace DorlaLio
         {
             string keyword = txt_search.Text;
             string devid = this.currentdev;
-            DataTable dt = new DataTable();
+            DataTable dt;
             if (!string.IsNullOrEmpty(keyword))
             {
                 dt = VariantsBLL.GetVarListByWhere(devid, keyword);
@@ -1340,8 +1287,7 @@ namespace DorlaLio
                 }
                 else
                 {
-                    string str = projs;
-                    SelectProjBLL.Add(str);
+                    SelectProjBLL.Add(projs);
                 }
                 CommstateText("请选择变量");
                 LoadBox(projs);
@@ -1352,31 +1298,29 @@ namespace DorlaLio
         {
             if (!string.IsNullOrEmpty(selproj))
             {
-                string accessToken = utoken;
                 Dictionary<string, dynamic> rqdict = new Dictionary<string, dynamic>();
-                string[] drplist = selproj.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                rqdict.Add("resource_ids", drplist);
+                string[] projids = selproj.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                rqdict.Add("resource_ids", projids);
                 rqdict.Add("resource_type", "project");
                 string jsonrq = StringHelper.DictionaryToJson(rqdict);
                 Hashtable header = new Hashtable();
-                header.Add("Authorization", "Bearer " + accessToken);
+                header.Add("Authorization", "Bearer " + utoken);
                 string apiurl = ApiUrl + "/origin-api/business/gateway/box/getVboxList";
                 string result = XHttpRequest.Post(apiurl, jsonrq, header);
                 if (!string.IsNullOrEmpty(result))
                 {
-                    List<DevVo> lstDevs = new List<DevVo>();
                     result = result.Replace("\\u000d\\u000a", "");
                     string res_info = result.Replace("\\", "").Trim(new char[] { '"' });
                     RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
                     if (resp.success)
                     {
-                        for (int i = 0; i < drplist.Length; i++)
+                        for (int i = 0; i < projids.Length; i++)
                         {
-                            LoadVars(accessToken, drplist[i]);
+                            LoadVars(utoken, projids[i]);
                         }
                         if (resp.data != null)
                         {
-                            lstDevs = JsonConvert.DeserializeObject<List<DevVo>>(resp.data.ToString());
+                            List<DevVo> lstDevs = JsonConvert.DeserializeObject<List<DevVo>>(resp.data.ToString());
                             if (lstDevs.Count > 0)
                             {
                                 DataTable resdt = ConverHelper.ToDataTable<DevVo>(lstDevs);
@@ -1384,8 +1328,8 @@ namespace DorlaLio
                                 {
                                     if (dr["resource_id"].ToString() != "")
                                     {
-                                        string devname = ProjBLL.GetProjName(dr["resource_id"].ToString());
-                                        dr["proj_name"] = devname;
+                                        string projname = ProjBLL.GetProjName(dr["resource_id"].ToString());
+                                        dr["proj_name"] = projname;
                                         int count = VariantsBLL.GetVarCountByDev(dr["vbox_id"].ToString());
                                         dr["vcount"] = count;
                                     }
@@ -1403,18 +1347,11 @@ namespace DorlaLio
                         this.IsTokenExp = true;
                     }
                 }
-                else
-                {
-                }
-            }
-            else
-            {
             }
         }
 
         public void LoadVars(string key, string projid)
         {
-            string accessToken = key;
             if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(projid))
             {
                 Dictionary<string, dynamic> rqdict = new Dictionary<string, dynamic>();
@@ -1424,21 +1361,19 @@ namespace DorlaLio
                 rqdict.Add("pagenum", 1);
                 string jsonrq = StringHelper.DictionaryToJson(rqdict);
                 Hashtable header = new Hashtable();
-                header.Add("Authorization", "Bearer " + accessToken);
+                header.Add("Authorization", "Bearer " + key);
                 string apiurl = ApiUrl + "/origin-api/business/gateway/variant/getVariantList";
                 string result = XHttpRequest.Post(apiurl, jsonrq, header);
                 if (!string.IsNullOrEmpty(result))
                 {
-                    List<VarVo> lstvars = new List<VarVo>();
                     result = result.Replace("\\u000d\\u000a", "");
-                    string res_info = result;
-                    RespObj resp = JsonConvert.DeserializeObject<RespObj>(res_info);
+                    RespObj resp = JsonConvert.DeserializeObject<RespObj>(result);
                     if (resp.success)
                     {
                         if (resp.data != null)
                         {
                             RespListDataObj respvar = JsonConvert.DeserializeObject<RespListDataObj>(resp.data.ToString());
-                            lstvars = JsonConvert.DeserializeObject<List<VarVo>>(respvar.list.ToString());
+                            List<VarVo> lstvars = JsonConvert.DeserializeObject<List<VarVo>>(respvar.list.ToString());
                             if (lstvars.Count > 0)
                             {
                                 DataTable resdt = ConverHelper.ToDataTable<VarVo>(lstvars);
@@ -1531,16 +1466,12 @@ namespace DorlaLio
             tv_node.ShowPlusMinus = true;
             tv_node.ShowRootLines = true;
             tv_node.Nodes.Clear();
-            DataTable dt2 = dt;
             List<string> proj_names = new List<string>();
-            foreach (DataRow pdr in dt2.Rows)
+            foreach (DataRow pdr in dt.Rows)
             {
-                string strval;
-                DataRow dr = dt2.Rows[0];
-                strval = dr["proj_name"].ToString() + "." + dr["name"].ToString();
-                txt_taggroup.Text = strval;
-                string dev_id = dt2.Rows[0]["vbox_id"].ToString();
-                currentdev = dev_id;
+                DataRow dr = dt.Rows[0];
+                txt_taggroup.Text = dr["proj_name"].ToString() + "." + dr["name"].ToString();
+                currentdev = dt.Rows[0]["vbox_id"].ToString();
                 string projname = pdr["proj_name"].ToString();
                 if (!proj_names.Contains(projname))
                 {
@@ -1557,12 +1488,12 @@ namespace DorlaLio
                 {
                     if (!tn_parent.Nodes.ContainsKey(str))
                     {
-                        BindTreeData(tn_parent, dt2, str);
+                        BindTreeData(tn_parent, dt, str);
                     }
                 }
                 else
                 {
-                    BindTreeData(tn_parent, dt2, str);
+                    BindTreeData(tn_parent, dt, str);
                 }
                 tv_node.Nodes.Add(tn_parent);
             }
@@ -1580,12 +1511,7 @@ namespace DorlaLio
         {
             FrmAbout abform = new FrmAbout();
             abform.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
-            if (abform.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-            {
-            }
-            else
-            {
-            }
+            abform.ShowDialog();
         }
 
         private void ts_srvconfig_Click(object sender, System.EventArgs e)
@@ -1598,9 +1524,6 @@ namespace DorlaLio
                 string ip = scform.txt_srvadr.Text;
                 OperatINI.WriteIniData("Server", "Host", ip, ConfigFilePath);
                 System.Windows.Forms.MessageBox.Show("配置成功，请关闭软件重启服务！", "消息", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            }
-            else
-            {
             }
         }
 
@@ -1621,11 +1544,7 @@ namespace DorlaLio
         {
             if (!_webSocket.IsConnected)
             {
-                string ServerUrl = url;
-                WebSocketConnect(ServerUrl);
-            }
-            else
-            {
+                WebSocketConnect(url);
             }
             if (!string.IsNullOrEmpty(msg))
             {
@@ -1754,16 +1673,7 @@ namespace DorlaLio
                             switch (dataType)
                             {
                                 case "bool":
-                                    string bval;
-                                    if (item.Value == "0")
-                                    {
-                                        bval = "false";
-                                    }
-                                    else
-                                    {
-                                        bval = "true";
-                                    }
-                                    updateval = bool.Parse(bval);
+                                    updateval = item.Value != "0";
                                     break;
 
                                 case "int8":
@@ -1823,10 +1733,7 @@ namespace DorlaLio
                         opcServer.UpdateTag(tagname, updateval, itemstatus);
                     }
                 }
-                vtagif = null;
             }
-            data = null;
-            allData = null;
             GC.Collect();
         }
 
@@ -1930,12 +1837,7 @@ namespace DorlaLio
         {
             FrmAbout abform = new FrmAbout();
             abform.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
-            if (abform.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-            {
-            }
-            else
-            {
-            }
+            abform.ShowDialog();
         }
 
         private void ts_login_Click(object sender, System.EventArgs e)
@@ -2006,9 +1908,6 @@ namespace DorlaLio
                 }
                 iniSubmitVar();
             }
-            else
-            {
-            }
         }
 
         private void txt_taggroup_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)
@@ -2049,9 +1948,6 @@ namespace DorlaLio
                     OperatINI.WriteIniData("Account", "Uname", "", ConfigFilePath);
                 }
             }
-            else
-            {
-            }
         }
 
         private void FrmOPC_Resize(object sender, System.EventArgs e)
@@ -2083,26 +1979,19 @@ namespace DorlaLio
                 OperatINI.WriteIniData("Server", "Cycle", cyc, ConfigFilePath);
                 System.Windows.Forms.MessageBox.Show("配置成功，请关闭软件重新启动！", "消息", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
-            else
-            {
-            }
         }
 
         private void tsm_autostart_CheckedChanged(object sender, System.EventArgs e)
         {
             string exeName = System.IO.Path.GetFileName(SoftPath);
-            string exePath = SoftPath;
             if (tsm_autostart.Checked)
             {
-                if (RegeditHelper.IsAutoStart(exeName))
+                if (!RegeditHelper.IsAutoStart(exeName))
                 {
-                }
-                else
-                {
-                    if (!System.IO.File.Exists(exePath)) return;
+                    if (!System.IO.File.Exists(SoftPath)) return;
                     RegistryKey regkey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
                     if (regkey == null) regkey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");  // 当指定的键不存在时，会返回nul值
-                    regkey.SetValue(exeName, exePath);
+                    regkey.SetValue(exeName, SoftPath);
                     regkey.Close();
                     OperatINI.WriteIniData("Account", "IsAuto", "1", ConfigFilePath);
                     System.Windows.Forms.MessageBox.Show("已开启开机自启动！", "消息", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -2110,10 +1999,7 @@ namespace DorlaLio
             }
             else
             {
-                if (!RegeditHelper.IsAutoStart(exeName))
-                {
-                }
-                else
+                if (RegeditHelper.IsAutoStart(exeName))
                 {
                     RegistryKey regkey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
                     regkey.DeleteValue(exeName, false);
