@@ -15,11 +15,11 @@ namespace DorlaLio.Db
             if (!string.IsNullOrEmpty(path))
             {
                 string sqliteDBPath = "data source=" + path;
-                
-                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);              
+
+                SQLiteConnection cn = new SQLiteConnection(sqliteDBPath);
                 cn.Open();
-                cn.Close();                
-            }           
+                cn.Close();
+            }
         }
         /// <summary>
         /// 创建用户表

@@ -26,9 +26,8 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetProjList()
         {
-            DataTable dt = new DataTable();
-            string where = "select * from [proj_list] ";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, where);
+            string sql = "select * from [proj_list] ";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, sql);
             return dt;
         }
         /// <summary>
@@ -36,11 +35,10 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetProjListByWhere(string condi)
         {
-            DataTable dt = new DataTable();
             // LIKE with a percent sign on each side matches any name that contains condi. An empty
             // or null condi returns every row.
-            string where = "select * from [proj_list] where  proj_name like '%"+Esc(condi)+"%'";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, where);
+            string sql = "select * from [proj_list] where  proj_name like '%"+Esc(condi)+"%'";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, sql);
             return dt;
         }
         /// <summary>
@@ -49,9 +47,8 @@ namespace DorlaLio.Db
         public static bool IsProjExists(string projid)
         {
             bool result = false;
-            DataTable dt = new DataTable();
-            string where = "select * from [proj_list] where  proj_id = '" + Esc(projid) + "'";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, where);
+            string sql = "select * from [proj_list] where  proj_id = '" + Esc(projid) + "'";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, sql);
             if (dt.Rows.Count > 0)
             {
                 result = true;
@@ -64,9 +61,8 @@ namespace DorlaLio.Db
         public static string GetProjName(string projid)
         {
             string result = "";
-            DataTable dt = new DataTable();
-            string where = "select * from [proj_list] where  proj_id = '" + Esc(projid) + "'";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, where);
+            string sql = "select * from [proj_list] where  proj_id = '" + Esc(projid) + "'";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(ProjBLL.connectstring, sql);
             // Throws if the project id is not found, because row 0 does not exist.
             result = dt.Rows[0]["proj_name"].ToString();
             return result;
@@ -124,15 +120,13 @@ namespace DorlaLio.Db
             }
             // Always returns 0. It does not return the number of rows inserted.
             return result;
-           
-           
         }
         /// <summary>
         /// 删除项目全部
         /// </summary>
         public static int DelProjAll()
         {
-            string sql = string.Format("delete from proj_list");
+            string sql = "delete from proj_list";
             return Helper.SQLiteHelper.ExecuteNonQuery(ProjBLL.connectstring, sql);
         }
         /// <summary>

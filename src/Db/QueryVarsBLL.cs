@@ -1,5 +1,4 @@
 using DorlaLio.Basic;
-using DorlaLio.Db;
 using DorlaLio.Helper;
 using System;
 using System.Collections.Generic;
@@ -23,10 +22,9 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetQueryVarList()
         {
-            DataTable dt = new DataTable();
-            string where = "select * from [query_vars] where 1=1 ";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, where);
-            return dt;      
+            string sql = "select * from [query_vars] where 1=1 ";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
+            return dt;
         }
         /// <summary>
         /// 获得设备下变量的列表
@@ -41,8 +39,7 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetVarTagById(string devid,string varid)
         {
-            // The ?? "" has no effect, because the string being concatenated is never null.
-            string sql = "select * from [query_vars] where dev_id = '" + Esc(devid) + "' and var_id = '" + Esc(varid) + "'" ?? "";
+            string sql = "select * from [query_vars] where dev_id = '" + Esc(devid) + "' and var_id = '" + Esc(varid) + "'";
             return Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
         }
         /// <summary>
@@ -51,10 +48,8 @@ namespace DorlaLio.Db
         public static string GetTagGroupName(string devid)
         {
             string result = "";
-            DataTable dt = new DataTable();
-
-            string where = "select * from [query_vars] where  dev_id = '" + Esc(devid) + "'";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, where);
+            string sql = "select * from [query_vars] where  dev_id = '" + Esc(devid) + "'";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
             if (dt.Rows.Count > 0)
             {
                 // Uses only the first row. This assumes every row for a device carries the same
@@ -69,14 +64,9 @@ namespace DorlaLio.Db
         public static bool GetIsGroup(string devid)
         {
             bool result = false;
-            DataTable dt = new DataTable();
-            
-                string where = "select * from [query_vars] where  dev_id = '" + Esc(devid) + "'";
-                dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, where);
-
-
-
-                if (dt.Rows.Count> 0)
+            string sql = "select * from [query_vars] where  dev_id = '" + Esc(devid) + "'";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
+            if (dt.Rows.Count > 0)
             {
                 // A NULL isgroup, such as on rows written by QueryVarInsert, reads as not grouped.
                 result = dt.Rows[0]["isgroup"] as bool? == true;
@@ -89,15 +79,13 @@ namespace DorlaLio.Db
         public static string GetTagById(string devid,string varid)
         {
             string result = "";
-            DataTable dt = new DataTable();
-            DataRow drV = dt.NewRow();
             string sql = "select * from [query_vars] where dev_id='" + Esc(devid) + "' and var_id='" + Esc(varid) +"'";
 
             try
             {
                 // Any database error here returns an empty string instead of throwing. A NULL
                 // isgroup reads as not grouped.
-                drV = Helper.SQLiteHelper.ExecuteDataRow(QueryVarsBLL.connectstring, sql);
+                DataRow drV = Helper.SQLiteHelper.ExecuteDataRow(QueryVarsBLL.connectstring, sql);
                 if (drV != null)
                 {
                     if (drV.Table.Rows.Count > 0)
@@ -113,7 +101,7 @@ namespace DorlaLio.Db
                         else
                         {
                             result = "0." + drV["var_tag"].ToString();
-                        }   
+                        }
                     }
                 }
             }
@@ -129,9 +117,8 @@ namespace DorlaLio.Db
         public static bool IsExists(string devid)
         {
             bool result=false;
-            DataTable dt = new DataTable();
             string sql = "select * from [query_vars] where  dev_id='" + Esc(devid) + "'";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
             result = dt.Rows.Count > 0;
             return result;
         }
@@ -141,9 +128,8 @@ namespace DorlaLio.Db
         public static bool IsExists(string devid,string varid)
         {
             bool result = false;
-            DataTable dt = new DataTable();
             string sql = "select * from [query_vars] where  dev_id='" + Esc(devid) + "' and var_id='" + Esc(varid) + "'";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
             result = dt.Rows.Count > 0;
             return result;
         }
@@ -151,7 +137,7 @@ namespace DorlaLio.Db
         /// 获得设备下选中变量的标签
         /// </summary>
         public static DataTable GetQueryVarTag(string devid)
-        {           
+        {
             string sql = "select var_tag from [query_vars] where dev_id='"+Esc(devid)+"' ";
             return Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
         }
@@ -160,7 +146,7 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetQueryVarDev()
         {
-            string sql = string.Format("select dev_id as dev_id from query_vars Group by dev_id ");
+            string sql = "select dev_id as dev_id from query_vars Group by dev_id ";
             return Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
         }
         /// <summary>
@@ -169,9 +155,8 @@ namespace DorlaLio.Db
         public static int GetQueryVarCount()
         {
             int result = 0;
-            DataTable dt = new DataTable();
-            string where = "select * from [query_vars] ";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, where);
+            string sql = "select * from [query_vars] ";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
             result = dt.Rows.Count;
             return result;
         }
@@ -181,19 +166,17 @@ namespace DorlaLio.Db
         public static QueryVarVo GetQueryVarByTag(string tag)
         {
             QueryVarVo result = new QueryVarVo();
-            DataTable dt = new DataTable();
-            DataRow drPrams = dt.NewRow();
             try
             {
-                string where = "select * from [query_vars] where var_tag = '" + Esc(tag) + "'";
-                drPrams = Helper.SQLiteHelper.ExecuteDataRow(QueryVarsBLL.connectstring, where);
-                if (drPrams != null)
+                string sql = "select * from [query_vars] where var_tag = '" + Esc(tag) + "'";
+                DataRow dr = Helper.SQLiteHelper.ExecuteDataRow(QueryVarsBLL.connectstring, sql);
+                if (dr != null)
                 {
-                    if (drPrams.Table.Rows.Count > 0)
+                    if (dr.Table.Rows.Count > 0)
                     {
-                        result.proj_id = drPrams["proj_id"].ToString();
-                        result.dev_id = drPrams["dev_id"].ToString();
-                        result.var_id = drPrams["var_id"].ToString();
+                        result.proj_id = dr["proj_id"].ToString();
+                        result.dev_id = dr["dev_id"].ToString();
+                        result.var_id = dr["var_id"].ToString();
                     }
                 }
             }
@@ -207,19 +190,17 @@ namespace DorlaLio.Db
         public static QueryVarVo GetQueryVarByTag(string tag,string groupname)
         {
             QueryVarVo result = new QueryVarVo();
-            DataTable dt = new DataTable();
-            DataRow drPrams = dt.NewRow();
             try
             {
-                string where = "select * from [query_vars] where var_tag = '" + Esc(tag) + "' and tag_groupname='" + Esc(groupname) + "'";
-                drPrams = Helper.SQLiteHelper.ExecuteDataRow(QueryVarsBLL.connectstring, where);
-                if (drPrams != null)
+                string sql = "select * from [query_vars] where var_tag = '" + Esc(tag) + "' and tag_groupname='" + Esc(groupname) + "'";
+                DataRow dr = Helper.SQLiteHelper.ExecuteDataRow(QueryVarsBLL.connectstring, sql);
+                if (dr != null)
                 {
-                    if (drPrams.Table.Rows.Count > 0)
+                    if (dr.Table.Rows.Count > 0)
                     {
-                        result.proj_id = drPrams["proj_id"].ToString();
-                        result.dev_id = drPrams["dev_id"].ToString();
-                        result.var_id = drPrams["var_id"].ToString();
+                        result.proj_id = dr["proj_id"].ToString();
+                        result.dev_id = dr["dev_id"].ToString();
+                        result.var_id = dr["var_id"].ToString();
                     }
                 }
             }
@@ -233,9 +214,8 @@ namespace DorlaLio.Db
         public static string GetGroupName(string devid)
         {
             string result = "";
-            DataTable dt = new DataTable();
-            string where = "select * from [query_vars] where  dev_id = '" + Esc(devid) + "'";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, where);
+            string sql = "select * from [query_vars] where  dev_id = '" + Esc(devid) + "'";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(QueryVarsBLL.connectstring, sql);
             // Throws when the device has no rows. GetTagGroupName returns an empty string in that
             // case.
             result = dt.Rows[0]["tag_groupname"].ToString();
@@ -250,8 +230,8 @@ namespace DorlaLio.Db
             // as grouped. An empty group name or device id does nothing.
             if (!string.IsNullOrEmpty(groupname) && !string.IsNullOrEmpty(devid))
             {
-                string where = "update  query_vars SET  tag_groupname='" + Esc(groupname) + "',isgroup=1  where dev_id='" + Esc(devid) +"'";
-                SQLiteHelper.ExecuteNonQuery(QueryVarsBLL.connectstring, where);
+                string sql = "update  query_vars SET  tag_groupname='" + Esc(groupname) + "',isgroup=1  where dev_id='" + Esc(devid) +"'";
+                SQLiteHelper.ExecuteNonQuery(QueryVarsBLL.connectstring, sql);
             }
         }
         /// <summary>
@@ -322,8 +302,6 @@ namespace DorlaLio.Db
             }
             // Always returns 0.
             return result;
-
-
         }
         //批量新增
         public static void BatchAdd(List<Dictionary<string, object>> data)
@@ -355,7 +333,7 @@ namespace DorlaLio.Db
         /// </summary>
         public static int DelQVarAll()
         {
-            string sql = string.Format("delete from query_vars");
+            string sql = "delete from query_vars";
             return Helper.SQLiteHelper.ExecuteNonQuery(QueryVarsBLL.connectstring, sql);
         }
     }

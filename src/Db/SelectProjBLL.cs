@@ -19,10 +19,9 @@ namespace DorlaLio.Db
         /// </summary>
         public static DataTable GetSelProjList()
         {
-            DataTable dt = new DataTable();
             // where 1=1 adds no filter. Every selected project is returned.
-            string where = "select * from [select_proj] where 1=1 ";
-            dt = Helper.SQLiteHelper.ExecuteDataTable(SelectProjBLL.connectstring, where);
+            string sql = "select * from [select_proj] where 1=1 ";
+            DataTable dt = Helper.SQLiteHelper.ExecuteDataTable(SelectProjBLL.connectstring, sql);
             return dt;
         }
         /// <summary>
@@ -39,7 +38,7 @@ namespace DorlaLio.Db
         /// </summary>
         public static int DelSelProjAll()
         {
-            string sql = string.Format("delete from select_proj");
+            string sql = "delete from select_proj";
             return Helper.SQLiteHelper.ExecuteNonQuery(SelectProjBLL.connectstring, sql);
         }
         /// <summary>
