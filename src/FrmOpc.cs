@@ -44,8 +44,8 @@ namespace DorlaLio
         private WebSocketHelper _webSocket;
         private Lib.SCTimer rdtimer;
         private Lib.SCTimer rdsubtimer;
-        private Lib.SCTimer rchecktime;
-        private System.Windows.Forms.Timer resvrtime;
+        private Lib.SCTimer rchecktimer;
+        private System.Windows.Forms.Timer resvrtimer;
         public bool IsAutoLogin;
         public string cUserName;
         public string cUserPwd;
@@ -164,7 +164,7 @@ namespace DorlaLio
                     txb_password.Enabled = false;
                     lbLogon.Enabled = false;
                     ts_regOPC.Enabled = false;
-                    rchecktime.Start();
+                    rchecktimer.Start();
                     DataTable proj_dt = SelectProjBLL.GetSelProjList();
                     if (proj_dt.Rows.Count == 0)
                     {
@@ -326,13 +326,13 @@ namespace DorlaLio
             rdsubtimer = new Lib.SCTimer();
             rdsubtimer.Interval = 1000;
             rdsubtimer.Tick += new System.EventHandler(rdsubtimer_Tick);
-            rchecktime = new Lib.SCTimer();
-            rchecktime.Interval = 1000 * 10;
-            rchecktime.Tick += new System.EventHandler(rchecktimer_Tick);
-            resvrtime = new Timer();
-            resvrtime.Interval = 1000 * 1680;
-            resvrtime.Tick += new EventHandler(resvrtime_Tick);
-            resvrtime.Start();
+            rchecktimer = new Lib.SCTimer();
+            rchecktimer.Interval = 1000 * 10;
+            rchecktimer.Tick += new System.EventHandler(rchecktimer_Tick);
+            resvrtimer = new Timer();
+            resvrtimer.Interval = 1000 * 1680;
+            resvrtimer.Tick += new EventHandler(resvrtimer_Tick);
+            resvrtimer.Start();
         }
 
         public void iniserver()
@@ -787,7 +787,7 @@ namespace DorlaLio
             }
         }
 
-        private void resvrtime_Tick(object sender, EventArgs e)
+        private void resvrtimer_Tick(object sender, EventArgs e)
         {
             rdtimer.Stop();
             rdsubtimer.Stop();
@@ -956,7 +956,7 @@ namespace DorlaLio
                         UserBLL.SetUData("uname", username);
                         UserBLL.SetUData("password", password);
                         UserBLL.SetUData("userecret", pwdmi);
-                        rchecktime.Start();
+                        rchecktimer.Start();
                         if (utoken != "")
                         {
                             SelectBox(utoken);
@@ -981,7 +981,7 @@ namespace DorlaLio
             lbLogon.Enabled = true;
             rdtimer.Stop();
             rdsubtimer.Stop();
-            rchecktime.Stop();
+            rchecktimer.Stop();
             if (uTaglist.Count > 0)
             {
                 for (int i = 0; i < uTaglist.Count; i++)
@@ -1782,11 +1782,11 @@ namespace DorlaLio
             rdsubtimer.Stop();
             rdsubtimer.Dispose();
 
-            rchecktime.Stop();
-            rchecktime.Dispose();
+            rchecktimer.Stop();
+            rchecktimer.Dispose();
 
-            resvrtime.Stop();
-            resvrtime.Dispose();
+            resvrtimer.Stop();
+            resvrtimer.Dispose();
 
             // 断开WebSocket连接
             if (_webSocket.IsConnected)

@@ -276,7 +276,7 @@ namespace DorlaLio.Tests
         {
             Open();
             App.LogIn(f);
-            Timer check = Get<Timer>("rchecktime");
+            Timer check = Get<Timer>("rchecktimer");
             Assert.True(check.Enabled);
             string first = f.utoken;
             App.Call(f, "rchecktimer_Tick", check, EventArgs.Empty);
@@ -291,7 +291,7 @@ namespace DorlaLio.Tests
             App.LogIn(f);
             App.Submit(f, "T1");
             var before = App.Server(f);
-            App.Call(f, "resvrtime_Tick", null, EventArgs.Empty);
+            App.Call(f, "resvrtimer_Tick", null, EventArgs.Empty);
             Assert.NotSame(before, App.Server(f));
             Assert.Empty(before.TagList);
             Assert.Equal(new[] { "一号工厂.Box1.T1" }, App.Server(f).TagList.Select(t => t.TagName));

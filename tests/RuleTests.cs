@@ -217,7 +217,7 @@ namespace DorlaLio.Tests
         public void Opc_server_restart_before_any_submit()
         {
             Open();
-            App.Call(f, "resvrtime_Tick", null, EventArgs.Empty);
+            App.Call(f, "resvrtimer_Tick", null, EventArgs.Empty);
             Assert.EndsWith("OPC stop EdgeBox.OPC.DA\nOPC start EdgeBox.OPC.DA {AD5F2291-D45D-494C-8C08-62EA58512F9F}", App.Opc.ToString().TrimEnd().Replace("\r", ""));
         }
     }
