@@ -381,19 +381,19 @@ namespace DorlaLio
                 for (int i = 0; i < proj_names.Count; i++)
                 {
                     TreeNode tn_parent = new TreeNode();
-                    string str = proj_names[i];
-                    tn_parent.Name = str;
-                    tn_parent.Text = str;
+                    string projname = proj_names[i];
+                    tn_parent.Name = projname;
+                    tn_parent.Text = projname;
                     if (tn_parent.Nodes.Count > 0)
                     {
-                        if (!tn_parent.Nodes.ContainsKey(str))
+                        if (!tn_parent.Nodes.ContainsKey(projname))
                         {
-                            BindTreeData(tn_parent, dt, str);
+                            BindTreeData(tn_parent, dt, projname);
                         }
                     }
                     else
                     {
-                        BindTreeData(tn_parent, dt, str);
+                        BindTreeData(tn_parent, dt, projname);
                     }
                     tv_node.Nodes.Add(tn_parent);
                 }
@@ -433,19 +433,19 @@ namespace DorlaLio
                 for (int i = 0; i < proj_names.Count; i++)
                 {
                     TreeNode tn_parent = new TreeNode();
-                    string str = proj_names[i];
-                    tn_parent.Name = str;
-                    tn_parent.Text = str;
+                    string projname = proj_names[i];
+                    tn_parent.Name = projname;
+                    tn_parent.Text = projname;
                     if (tn_parent.Nodes.Count > 0)
                     {
-                        if (!tn_parent.Nodes.ContainsKey(str))
+                        if (!tn_parent.Nodes.ContainsKey(projname))
                         {
-                            BindTreeData(tn_parent, dt, str);
+                            BindTreeData(tn_parent, dt, projname);
                         }
                     }
                     else
                     {
-                        BindTreeData(tn_parent, dt, str);
+                        BindTreeData(tn_parent, dt, projname);
                     }
                     tv_node.Nodes.Add(tn_parent);
                 }
@@ -1216,10 +1216,10 @@ namespace DorlaLio
                     string vid = dtn.Rows[i]["var_id"].ToString();
                     try
                     {
-                        VInfo nvinfo = v_info[vid];
-                        if (nvinfo != null)
+                        VInfo vinfo = v_info[vid];
+                        if (vinfo != null)
                         {
-                            SetListViewCheckItem(nvinfo.Lvi, true);
+                            SetListViewCheckItem(vinfo.Lvi, true);
                         }
                     }
                     catch (Exception)
@@ -1258,19 +1258,19 @@ namespace DorlaLio
                 for (int i = 0; i < dto.Rows.Count; i++)
                 {
                     string vid = dto.Rows[i]["var_id"].ToString();
-                    VInfo vinfoo = v_info[vid];
-                    if (vinfoo != null)
+                    VInfo vinfo = v_info[vid];
+                    if (vinfo != null)
                     {
-                        SetListViewCheckItem(vinfoo.Lvi, true);
+                        SetListViewCheckItem(vinfo.Lvi, true);
                     }
                 }
             }
         }
 
-        public void SelectBox(string ukey)
+        public void SelectBox(string token)
         {
             FrmSelBox psform = new FrmSelBox();
-            psform.utoken = ukey;
+            psform.utoken = token;
             psform.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
             if (psform.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
@@ -1350,9 +1350,9 @@ namespace DorlaLio
             }
         }
 
-        public void LoadVars(string key, string projid)
+        public void LoadVars(string token, string projid)
         {
-            if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(projid))
+            if (!string.IsNullOrEmpty(token) && !string.IsNullOrEmpty(projid))
             {
                 Dictionary<string, dynamic> rqdict = new Dictionary<string, dynamic>();
                 rqdict.Add("resource_id", projid);
@@ -1361,7 +1361,7 @@ namespace DorlaLio
                 rqdict.Add("pagenum", 1);
                 string jsonrq = StringHelper.DictionaryToJson(rqdict);
                 Hashtable header = new Hashtable();
-                header.Add("Authorization", "Bearer " + key);
+                header.Add("Authorization", "Bearer " + token);
                 string apiurl = ApiUrl + "/origin-api/business/gateway/variant/getVariantList";
                 string result = XHttpRequest.Post(apiurl, jsonrq, header);
                 if (!string.IsNullOrEmpty(result))
@@ -1481,19 +1481,19 @@ namespace DorlaLio
             for (int i = 0; i < proj_names.Count; i++)
             {
                 TreeNode tn_parent = new TreeNode();
-                string str = proj_names[i];
-                tn_parent.Name = str;
-                tn_parent.Text = str;
+                string projname = proj_names[i];
+                tn_parent.Name = projname;
+                tn_parent.Text = projname;
                 if (tn_parent.Nodes.Count > 0)
                 {
-                    if (!tn_parent.Nodes.ContainsKey(str))
+                    if (!tn_parent.Nodes.ContainsKey(projname))
                     {
-                        BindTreeData(tn_parent, dt, str);
+                        BindTreeData(tn_parent, dt, projname);
                     }
                 }
                 else
                 {
-                    BindTreeData(tn_parent, dt, str);
+                    BindTreeData(tn_parent, dt, projname);
                 }
                 tv_node.Nodes.Add(tn_parent);
             }
@@ -1521,8 +1521,8 @@ namespace DorlaLio
             scform.txt_srvadr.Text = OperatINI.ReadIniData("Server", "Host", "", ConfigFilePath);
             if (scform.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                string ip = scform.txt_srvadr.Text;
-                OperatINI.WriteIniData("Server", "Host", ip, ConfigFilePath);
+                string host = scform.txt_srvadr.Text;
+                OperatINI.WriteIniData("Server", "Host", host, ConfigFilePath);
                 System.Windows.Forms.MessageBox.Show("配置成功，请关闭软件重启服务！", "消息", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
