@@ -758,8 +758,7 @@ namespace DorlaLio
                         string dev = dev_name.Substring(0, dev_name.IndexOf("("));
                         strgroup = proj_name + "." + dev;
                         ckb_all.Checked = false;
-                        bool isg = QueryVarsBLL.GetIsGroup(currentdev);
-                        if (isg)
+                        if (QueryVarsBLL.GetIsGroup(currentdev))
                         {
                             txt_taggroup.Text = QueryVarsBLL.GetTagGroupName(currentdev);
                         }
@@ -795,8 +794,7 @@ namespace DorlaLio
             {
                 for (int i = 0; i < uTaglist.Count; i++)
                 {
-                    string tagname = uTaglist[i];
-                    opcServer.DeleteTag(tagname);
+                    opcServer.DeleteTag(uTaglist[i]);
                 }
             }
             uTaglist.Clear();
@@ -986,8 +984,7 @@ namespace DorlaLio
             {
                 for (int i = 0; i < uTaglist.Count; i++)
                 {
-                    string tagname = uTaglist[i];
-                    opcServer.DeleteTag(tagname);
+                    opcServer.DeleteTag(uTaglist[i]);
                 }
             }
             CommstateText("");
@@ -1058,8 +1055,7 @@ namespace DorlaLio
                 {
                     for (int i = 0; i < uTaglist.Count; i++)
                     {
-                        string tagname = uTaglist[i];
-                        opcServer.DeleteTag(tagname);
+                        opcServer.DeleteTag(uTaglist[i]);
                     }
                 }
                 uTaglist.Clear();
@@ -1281,8 +1277,7 @@ namespace DorlaLio
                     SelectProjBLL.DelSelProjAll();
                     for (int i = 0; i < str_prolist.Length; i++)
                     {
-                        string str = str_prolist[i];
-                        SelectProjBLL.Add(str);
+                        SelectProjBLL.Add(str_prolist[i]);
                     }
                 }
                 else
@@ -1806,8 +1801,7 @@ namespace DorlaLio
                 {
                     for (int i = 0; i < uTaglist.Count; i++)
                     {
-                        string tagname = uTaglist[i];
-                        opcServer.DeleteTag(tagname);
+                        opcServer.DeleteTag(uTaglist[i]);
                     }
                 }
 
@@ -1870,8 +1864,7 @@ namespace DorlaLio
             {
                 for (int i = 0; i < uTaglist.Count; i++)
                 {
-                    string tagname = uTaglist[i];
-                    opcServer.DeleteTag(tagname);
+                    opcServer.DeleteTag(uTaglist[i]);
                 }
             }
             uTaglist.Clear();
@@ -1896,8 +1889,7 @@ namespace DorlaLio
                 {
                     for (int i = 0; i < uTaglist.Count; i++)
                     {
-                        string tagname = uTaglist[i];
-                        opcServer.DeleteTag(tagname);
+                        opcServer.DeleteTag(uTaglist[i]);
                     }
                 }
                 uTaglist.Clear();

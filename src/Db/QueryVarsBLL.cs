@@ -180,7 +180,7 @@ namespace DorlaLio.Db
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             { }
             return result;
         }
@@ -204,7 +204,7 @@ namespace DorlaLio.Db
                     }
                 }
             }
-            catch(Exception ex)
+            catch(Exception)
             { }
             return result;
         }
