@@ -11,11 +11,11 @@ using static SCOpcSrv_da.Server.WtOPCInterface;
 
 namespace DorlaLio.Tests
 {
-    /// <summary>One test for each job of shared/JOBS.md, through FrmOPC as Program starts it.</summary>
+    /// <summary>One test for each job the program offers, through FrmOPC as Program starts it.</summary>
     public class JobTests : Session
     {
         [Fact]
-        public void J1_start_makes_ini_and_db_and_starts_the_opc_server()
+        public void Start_makes_ini_and_db_and_starts_the_opc_server()
         {
             Open(host: null);
             Assert.Contains("OPC start EdgeBox.OPC.DA {AD5F2291-D45D-494C-8C08-62EA58512F9F}", App.Opc.ToString());
@@ -27,7 +27,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J1_start_with_a_saved_login_shows_the_tree_and_publishes_the_chosen_variables()
+        public void Start_with_a_saved_login_shows_the_tree_and_publishes_the_chosen_variables()
         {
             Open();
             App.LogIn(f);
@@ -40,7 +40,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J2_configure_server_saves_the_host()
+        public void Configure_server_saves_the_host()
         {
             Open();
             string shown = null;
@@ -58,7 +58,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J3_log_in_stores_the_token_and_opens_the_project_dialog()
+        public void Log_in_stores_the_token_and_opens_the_project_dialog()
         {
             Open();
             Dialogs d = App.LogIn(f);
@@ -71,7 +71,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J4_select_projects_stores_them_and_builds_the_tree()
+        public void Select_projects_stores_them_and_builds_the_tree()
         {
             Open();
             App.LogIn(f);
@@ -84,7 +84,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J5_browse_a_box_lists_its_variables_and_group()
+        public void Browse_a_box_lists_its_variables_and_group()
         {
             Open();
             App.LogIn(f);
@@ -94,7 +94,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J6_search_lists_the_matching_variables_in_six_columns()
+        public void Search_lists_the_matching_variables_in_six_columns()
         {
             Open();
             App.LogIn(f);
@@ -108,7 +108,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J7_select_all_ticks_all_and_untick_inverts()
+        public void Select_all_ticks_all_and_untick_inverts()
         {
             Open();
             App.LogIn(f);
@@ -122,7 +122,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J8_submit_stores_the_variables_and_publishes_group_dot_name_tags()
+        public void Submit_stores_the_variables_and_publishes_group_dot_name_tags()
         {
             Open();
             App.LogIn(f);
@@ -136,7 +136,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J9_live_values_fill_the_list_and_the_tags()
+        public void Live_values_fill_the_list_and_the_tags()
         {
             Open();
             App.LogIn(f);
@@ -152,7 +152,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J10_an_opc_client_write_reaches_the_platform()
+        public void An_opc_client_write_reaches_the_platform()
         {
             Open();
             App.LogIn(f);
@@ -169,7 +169,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J11_set_group_renames_the_tags_of_the_box()
+        public void Set_group_renames_the_tags_of_the_box()
         {
             Open();
             App.LogIn(f);
@@ -188,7 +188,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J12_cancel_group_after_yes_makes_the_tags_0_dot_name()
+        public void Cancel_group_after_yes_makes_the_tags_0_dot_name()
         {
             Open();
             App.LogIn(f);
@@ -200,7 +200,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J13_query_cycle_shows_and_saves_the_cycle()
+        public void Query_cycle_shows_and_saves_the_cycle()
         {
             App.Fresh();
             OperatINI.WriteIniData("Server", "CycConfigEn", "1", App.Ini);
@@ -215,7 +215,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J14_clear_password_logs_out_and_clears_the_fields()
+        public void Clear_password_logs_out_and_clears_the_fields()
         {
             Open();
             App.LogIn(f);
@@ -227,7 +227,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J15_auto_start_adds_and_removes_the_run_value()
+        public void Auto_start_adds_and_removes_the_run_value()
         {
             const string run = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
             string name = System.IO.Path.GetFileName(Application.ExecutablePath);
@@ -246,7 +246,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J16_register_opc_server_writes_progid_and_clsid()
+        public void Register_opc_server_writes_progid_and_clsid()
         {
             Open();
             Dialogs d = new Dialogs(DialogResult.OK);
@@ -257,7 +257,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J17_log_out_removes_tags_and_all_stored_data()
+        public void Log_out_removes_tags_and_all_stored_data()
         {
             Open();
             App.LogIn(f);
@@ -272,7 +272,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J18_token_timer_logs_in_again_with_the_saved_secret()
+        public void Token_timer_logs_in_again_with_the_saved_secret()
         {
             Open();
             App.LogIn(f);
@@ -285,7 +285,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J19_opc_server_restart_publishes_the_tags_again()
+        public void Opc_server_restart_publishes_the_tags_again()
         {
             Open();
             App.LogIn(f);
@@ -298,7 +298,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J20_about_shows_name_and_version()
+        public void About_shows_name_and_version()
         {
             Open();
             string ver = null;
@@ -308,7 +308,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J21_closing_hides_to_the_tray_and_show_brings_it_back()
+        public void Closing_hides_to_the_tray_and_show_brings_it_back()
         {
             Open();
             f.Close();
@@ -320,7 +320,7 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void J22_exit_cleans_up_and_ends_the_process()
+        public void Exit_cleans_up_and_ends_the_process()
         {
             Open();
             Process p = Process.Start(new ProcessStartInfo("sleep", "30") { UseShellExecute = false });
